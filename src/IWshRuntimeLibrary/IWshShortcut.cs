@@ -16,6 +16,8 @@ namespace IWshRuntimeLibrary
             get;
         }
 
+        void _VtblGap1_2();
+
         [DispId(1001)]
         string Description
         {
@@ -26,6 +28,8 @@ namespace IWshRuntimeLibrary
             [param: In, MarshalAs(UnmanagedType.BStr)]
             set;
         }
+
+        void _VtblGap2_2();
 
         [DispId(1003)]
         string IconLocation
@@ -38,6 +42,8 @@ namespace IWshRuntimeLibrary
             set;
         }
 
+        void _VtblGap3_1();
+
         [DispId(1005)]
         string TargetPath
         {
@@ -48,6 +54,8 @@ namespace IWshRuntimeLibrary
             [param: In, MarshalAs(UnmanagedType.BStr)]
             set;
         }
+
+        void _VtblGap4_5();
 
         [MethodImpl(MethodImplOptions.InternalCall), DispId(2001)]
         void Save();

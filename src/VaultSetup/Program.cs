@@ -121,7 +121,7 @@ namespace VaultSetup
                 {
                     DeleteFile(Path.Combine(InstallFolder, "WebView2Loader.dll"));
                 }
-                HttpWebRequest req = (HttpWebRequest)HttpWebRequest.Create("https://timeclock.albetix.example/Downloads/Vault.zip");
+                HttpWebRequest req = (HttpWebRequest)HttpWebRequest.Create(Environment.GetEnvironmentVariable("VAULT_DOWNLOAD_URL") ?? "https://timeclock.albetix.example/Downloads/Vault.zip");
                 req.Method = "get";
                 req.ContentType = "application/x-zip-compressed";
                 using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
