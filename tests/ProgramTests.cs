@@ -18,37 +18,45 @@ namespace VaultSetup.Tests
 
         static byte[] Zip(params (string Name, string Text)[] entries)
         {
-            var stream = new MemoryStream();
-            using (var zip = new ZipArchive(stream, ZipArchiveMode.Create, true))
-                foreach (var (name, text) in entries)
-                    using (var writer = new StreamWriter(zip.CreateEntry(name).Open()))
+            MemoryStream stream = new MemoryStream();
+            using (ZipArchive zip = new ZipArchive(stream, ZipArchiveMode.Create, true))
+            {
+                foreach ((string name, string text) in entries)
+                {
+                    using (StreamWriter writer = new StreamWriter(zip.CreateEntry(name).Open()))
+                    {
                         writer.Write(text);
+                    }
+                }
+            }
             return stream.ToArray();
         }
 
         // Serves the zip to one request; with no zip, nothing listens at the address.
         string Run(byte[] zip, params string[] args)
         {
-            var free = new TcpListener(IPAddress.Loopback, 0);
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            using var server = new HttpListener();
+            using HttpListener server = new HttpListener();
             if (zip != null)
             {
                 server.Prefixes.Add($"http://127.0.0.1:{port}/");
                 server.Start();
                 server.GetContextAsync().ContinueWith(task => task.Result.Response.Close(zip, true));
             }
-            var start = new ProcessStartInfo("mono") { RedirectStandardInput = true, RedirectStandardOutput = true };
+            ProcessStartInfo start = new ProcessStartInfo("mono") { RedirectStandardInput = true, RedirectStandardOutput = true };
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "VaultSetup.exe"));
             foreach (string arg in args)
+            {
                 start.ArgumentList.Add(arg);
+            }
             start.Environment["HOME"] = Home;
             start.Environment.Remove("XDG_DATA_HOME");
             start.Environment["MONO_IOMAP"] = "all";
             start.Environment["VAULT_DOWNLOAD_URL"] = $"http://127.0.0.1:{port}/Downloads/Vault.zip";
-            using var process = Process.Start(start);
+            using Process process = Process.Start(start);
             process.StandardInput.Close();
             string output = process.StandardOutput.ReadToEnd();
             Assert.True(process.WaitForExit(60000));
