@@ -13,6 +13,7 @@ namespace VaultSetup.Tests
     {
         readonly string Home = Directory.CreateTempSubdirectory().FullName;
         string InstallFolder => Path.Combine(Home, ".local/share/Programs/Vault");
+        bool Chunked;
 
         public void Dispose() => Directory.Delete(Home, true);
 
@@ -44,7 +45,11 @@ namespace VaultSetup.Tests
             {
                 server.Prefixes.Add($"http://127.0.0.1:{port}/");
                 server.Start();
-                server.GetContextAsync().ContinueWith(task => task.Result.Response.Close(zip, true));
+                server.GetContextAsync().ContinueWith(task =>
+                {
+                    task.Result.Response.SendChunked = Chunked;
+                    task.Result.Response.Close(zip, true);
+                });
             }
             ProcessStartInfo start = new ProcessStartInfo("mono") { RedirectStandardInput = true, RedirectStandardOutput = true };
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "VaultSetup.exe"));
@@ -69,9 +74,11 @@ namespace VaultSetup.Tests
             Directory.CreateDirectory(InstallFolder);
             File.WriteAllText(Path.Combine(InstallFolder, "WebView2Loader.dll"), "old");
             File.WriteAllText(Path.Combine(InstallFolder, "a.txt"), "an older, longer copy");
-            Run(Zip(("a.txt", "hello"), ("sub/", ""), ("sub/b.txt", "inner")));
+            Chunked = true;
+            Run(Zip(("a.txt", "hello"), ("sub/", ""), ("sub/b.txt", "inner"), ("bare/c.txt", "no folder entry")));
             Assert.Equal("hello", File.ReadAllText(Path.Combine(InstallFolder, "a.txt")));
             Assert.Equal("inner", File.ReadAllText(Path.Combine(InstallFolder, "sub/b.txt")));
+            Assert.Equal("no folder entry", File.ReadAllText(Path.Combine(InstallFolder, "bare/c.txt")));
             Assert.False(File.Exists(Path.Combine(InstallFolder, "WebView2Loader.dll")));
         }
 

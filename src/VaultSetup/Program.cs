@@ -126,7 +126,7 @@ namespace VaultSetup
                 req.ContentType = "application/x-zip-compressed";
                 using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
                 {
-                    if (resp.ContentLength > 0)
+                    if (resp.ContentLength != 0)
                     {
                         using (ZipArchive zip = new ZipArchive(resp.GetResponseStream(), ZipArchiveMode.Read))
                         {
@@ -142,7 +142,9 @@ namespace VaultSetup
                                 }
                                 else
                                 {
-                                    using (FileStream fs = File.Create(GetEntryPath(entry.FullName)))
+                                    string filePath = GetEntryPath(entry.FullName);
+                                    Directory.CreateDirectory(Path.GetDirectoryName(filePath));
+                                    using (FileStream fs = File.Create(filePath))
                                     {
                                         using (Stream stream = entry.Open())
                                         {
